@@ -1,0 +1,9 @@
+namespace Billing.Domain;
+
+public enum InvoiceStatus
+{
+    Paid,
+    PartiallyPaid,
+    Unpaid,
+    Cancelled
+}

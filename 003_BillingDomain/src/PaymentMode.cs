@@ -1,0 +1,10 @@
+namespace Billing.Domain;
+
+public enum PaymentMode
+{
+    Cash,
+    Upi,
+    Card,
+    BankTransfer,
+    Cheque
+}

@@ -1,0 +1,11 @@
+namespace Billing.Domain;
+
+public enum StockMovementType
+{
+    Opening,
+    Purchase,
+    Sale,
+    SaleCancelled,
+    SalesReturn,
+    Adjustment
+}

@@ -1,0 +1,5 @@
+using Billing.Domain;
+
+namespace Billing.Desktop.ViewModels;
+
+public sealed record StatusOption(string Label, InvoiceStatus? Status);
