@@ -64,7 +64,7 @@ public sealed class CustomerService
 
         // Total unpaid per customer across their open (not yet fully paid) invoices.
         var dues = await db.Invoices.AsNoTracking()
-            .Where(i => i.CustomerId != null && (i.Status == InvoiceStatus.Finalized || i.Status == InvoiceStatus.PartiallyPaid))
+            .Where(i => i.CustomerId != null && (i.Status == InvoiceStatus.Unpaid || i.Status == InvoiceStatus.PartiallyPaid))
             .Select(i => new { CustomerId = i.CustomerId!.Value, i.GrandTotal, i.PaidAmount })
             .ToListAsync(ct);
         // Only invoices with a customer are counted. Each invoice adds GrandTotal minus

@@ -69,13 +69,13 @@ public sealed class DashboardService
         var lowStock = await _products.GetLowStockAsync(10, ct);
 
         return new DashboardSummary(
-            SalesToday: salesToday,
-            InvoicesToday: invoicesToday,
-            CashToday: cashToday,
-            DigitalToday: digitalToday,
-            OutstandingTotal: outstandingTotal,
-            LowStockProducts: activeProductsCount,
+            TodaySales: salesToday,
+            TodayBills: invoicesToday,
+            TodayCash: cashToday,
+            TodayDigital: digitalToday,
+            Receivables: outstandingTotal,
+            LowStockCount: activeProductsCount,
             RecentInvoices: recent,
-            LowStockList: lowStock);
+            LowStock: lowStock);
     }
 }

@@ -246,7 +246,7 @@ public sealed class InvoiceService(IAppDbContextFactory dbFactory, TimeProvider 
             product.CurrentStock += line.Quantity;
             db.StockMovements.Add(new StockMovement
             {
-                ProductId = productId, DateUtc = nowUtc, Type = StockMovementType.SaleCancel,
+                ProductId = productId, DateUtc = nowUtc, Type = StockMovementType.SaleCancelled,
                 Quantity = line.Quantity, BalanceAfter = product.CurrentStock,
                 ReferenceType = "Invoice", ReferenceId = invoice.Id, Note = "Cancelled " + invoice.Number
             });

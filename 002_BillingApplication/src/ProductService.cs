@@ -178,7 +178,7 @@ public sealed class ProductService
             {
                 Product = entity,
                 DateUtc = now,
-                Type = StockMovementType.OpeningStock,
+                Type = StockMovementType.Opening,
                 Quantity = openingStock,
                 BalanceAfter = openingStock,
                 Note = "Opening stock",
