@@ -81,7 +81,7 @@ public sealed partial class InvoicesViewModel : PageViewModel
         {
             var selectedId = SelectedInvoice?.Id;
             var rows = await _invoices.SearchAsync(
-                new InvoiceFilter(FromDate, ToDate, SearchText, SelectedStatus.Status), limit: 2000);
+                new InvoiceFilter(FromDate, ToDate, SearchText, SelectedStatus.Status), take: 2000);
 
             Invoices.Clear();
             foreach (var row in rows) Invoices.Add(row);
@@ -127,7 +127,7 @@ public sealed partial class InvoicesViewModel : PageViewModel
         if (!decimal.TryParse(input, System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture, out var amount))
             throw new BusinessRuleException(Tr.Get("InvalidNumber"));
-        await _invoices.AddPaymentAsync(invoice.Id, amount);
+        await _invoices.AddPaymentAsync(invoice.Id, amount, PaymentMode.Cash, null);
         await LoadAsync();
     });
 

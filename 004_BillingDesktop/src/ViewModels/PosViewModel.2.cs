@@ -176,7 +176,7 @@ public sealed partial class PosViewModel : PageViewModel
 
         if (product is null)
         {
-            var matches = await _products.SearchAsync(typed, limit: 2);
+            var matches = await _products.SearchAsync(typed, take: 2);
             product = matches.Count == 1 ? matches[0] : null;
         }
 
@@ -405,7 +405,7 @@ public sealed partial class PosViewModel : PageViewModel
             return;
         }
 
-        var results = await _products.SearchAsync(value, limit: 30);
+        var results = await _products.SearchAsync(value, take: 30);
 
         // A newer keystroke may have started a newer query while we were awaiting — don't overwrite it.
         if (version != _searchVersion) return;
