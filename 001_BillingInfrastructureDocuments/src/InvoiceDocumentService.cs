@@ -21,10 +21,10 @@ public sealed class InvoiceDocumentService : IInvoiceDocumentService
 
     private static Document Build(Invoice invoice, BusinessProfile business, InvoiceFormat format) => format switch
     {
-        InvoiceFormat.A4 => TaxInvoiceLayout.Create(invoice, business, PageSizes.A4, withQr: false),
-        InvoiceFormat.A5 => TaxInvoiceLayout.Create(invoice, business, PageSizes.A5, withQr: true),
-        InvoiceFormat.Thermal80mm => ReceiptLayout.Create(invoice, business, width: 80),
-        InvoiceFormat.Thermal58mm => ReceiptLayout.Create(invoice, business, width: 58),
+        InvoiceFormat.A4 => TaxInvoiceLayout.Create(invoice, business, PageSizes.A4, compact: false),
+        InvoiceFormat.A5 => TaxInvoiceLayout.Create(invoice, business, PageSizes.A5, compact: true),
+        InvoiceFormat.Thermal80mm => ReceiptLayout.Create(invoice, business, widthMm: 80),
+        InvoiceFormat.Thermal58mm => ReceiptLayout.Create(invoice, business, widthMm: 58),
         _ => throw new ArgumentOutOfRangeException(nameof(format))
     };
 }
@@ -42,8 +42,8 @@ internal static class Fmt
 
     public static string Mode(PaymentMode m) => m switch
     {
-        PaymentMode.UPI => "UPI",
-        PaymentMode.Bank => "Bank",
+        PaymentMode.Upi => "UPI",
+        PaymentMode.BankTransfer => "Bank",
         _ => m.ToString()
     };
 
