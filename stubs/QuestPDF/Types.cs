@@ -27,7 +27,7 @@ namespace QuestPDF.Infrastructure
 
     public sealed class ImageGenerationSettings
     {
-        public int RasterDpi { get; set; } = 288;
+        public int RasterDpi { get; set; }
         public ImageFormat ImageFormat { get; set; }
     }
 
@@ -130,7 +130,7 @@ namespace QuestPDF.Drawing
                 if (typeface == null && families.Length > 0 && Settings.ThrowOnMissingFontFamilies)
                     throw new ArgumentException("No font found for: " + string.Join(", ", families));
                 typeface ??= SKFontManager.Default.MatchFamily(null, skStyle) ?? SKTypeface.Default;
-                return Cache[key] = new SKFont(typeface, style.Size ?? 12) { Embolden = weight > typeface.FontWeight + 150 };
+                return Cache[key] = new SKFont(typeface, style.Size ?? 12) { Embolden = weight > typeface.FontWeight + 150, Subpixel = true, Hinting = SKFontHinting.None };
             }
         }
 
@@ -143,7 +143,7 @@ namespace QuestPDF.Drawing
             {
                 if (Cache.TryGetValue(key, out var cached)) return cached;
                 var typeface = SKFontManager.Default.MatchCharacter(null, font.Typeface.FontStyle, null, codepoint);
-                return Cache[key] = typeface == null ? font : new SKFont(typeface, font.Size) { Embolden = font.Embolden };
+                return Cache[key] = typeface == null ? font : new SKFont(typeface, font.Size) { Embolden = font.Embolden, Subpixel = true, Hinting = SKFontHinting.None };
             }
         }
     }
