@@ -23,8 +23,8 @@ public class Product
     public DateTime CreatedAtUtc { get; set; }
     public DateTime UpdatedAtUtc { get; set; }
 
-    /// <summary>A stock-tracked product at or below its reorder level.</summary>
-    public bool IsLowStock => TrackStock && CurrentStock <= ReorderLevel;
+    /// <summary>An active, stock-tracked product at or below its reorder level, as ProductService.GetLowStockAsync counts it.</summary>
+    public bool IsLowStock => IsActive && TrackStock && CurrentStock <= ReorderLevel;
 
     /// <summary>A detached copy for editing.</summary>
     public Product Clone() => (Product)MemberwiseClone();
