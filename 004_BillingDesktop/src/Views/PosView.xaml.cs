@@ -121,13 +121,13 @@ public partial class PosView : System.Windows.Controls.UserControl
                 e.Handled = true;
                 break;
             case Key.F9:
-            case Key.S when alt:
+            case Key.System when alt && e.SystemKey == Key.S:
                 Save(false);
                 e.Handled = true;
                 break;
             case Key.F10:
             case Key.System when e.SystemKey == Key.F10:
-            case Key.P when alt:
+            case Key.System when alt && e.SystemKey == Key.P:
                 Save(true);
                 e.Handled = true;
                 break;
