@@ -116,7 +116,8 @@ public sealed class InvoicePrinter
         if (string.IsNullOrWhiteSpace(name)) return null;
         try
         {
-            return new LocalPrintServer().GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
+            using var server = new LocalPrintServer();
+            return server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
                 .FirstOrDefault(q => string.Equals(q.FullName, name, StringComparison.OrdinalIgnoreCase));
         }
         catch (PrintSystemException)

@@ -15,6 +15,7 @@ public sealed partial class CustomersViewModel : PageViewModel
 
     private readonly CustomerService _customers;
     private readonly DialogService _dialogs;
+    private int _loadVersion;
 
     public CustomersViewModel(CustomerService customers, DialogService dialogs)
     {
@@ -56,7 +57,14 @@ public sealed partial class CustomersViewModel : PageViewModel
     private async Task LoadAsync()
     {
         var selectedId = SelectedCustomer?.Customer.Id;
+        var version = ++_loadVersion;
         var list = await _customers.ListWithOutstandingAsync(SearchText, IncludeInactive);
+
+        // A newer search started while this one ran; let it fill the list.
+        if (version != _loadVersion)
+        {
+            return;
+        }
 
         Customers.Clear();
         foreach (var item in list)

@@ -19,6 +19,7 @@ public sealed partial class InvoicePreviewViewModel : ObservableObject
     private DialogService _dialogs;
     private Invoice? _invoice;
     private BusinessProfile? _business;
+    private int _renderVersion;
 
     [ObservableProperty] private string _title = "";
     [ObservableProperty] private double _zoom = 1.0;
@@ -50,10 +51,12 @@ public sealed partial class InvoicePreviewViewModel : ObservableObject
     {
         if (value is null || _invoice is null || _business is null) return;
 
+        var version = ++_renderVersion;
         IsBusy = true;
         try
         {
             var pages = await _printer.RenderPagesAsync(_invoice, _business, value.Format, ScreenDpi);
+            if (version != _renderVersion) return; // a newer format was picked meanwhile
             Pages.Clear();
             foreach (var page in pages) Pages.Add(page);
         }

@@ -77,6 +77,7 @@ public sealed partial class PosViewModel : PageViewModel
     private BusinessProfile _profile = new();
     private AppSettings _appSettings = new();
     private int _searchVersion;
+    private int _customerSearchVersion;
     private bool _settingCustomerText;
 
     public PosViewModel(ProductService products, CustomerService customers, InvoiceService invoices,
@@ -475,6 +476,7 @@ public sealed partial class PosViewModel : PageViewModel
 
     async partial void OnCustomerTextChanged(string value)
     {
+        var version = ++_customerSearchVersion;
         if (_settingCustomerText) return;
 
         // Typing again after picking a customer means a different customer — drop the link.
@@ -488,6 +490,8 @@ public sealed partial class PosViewModel : PageViewModel
         }
 
         var results = await _customers.SearchAsync(value, 20);
+        // A newer keystroke or a pick may have come while we were awaiting — don't overwrite it.
+        if (version != _customerSearchVersion) return;
         CustomerResults.Clear();
         foreach (var c in results) CustomerResults.Add(c);
         SelectedCustomerResult = CustomerResults.FirstOrDefault();

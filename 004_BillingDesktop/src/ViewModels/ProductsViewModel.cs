@@ -19,6 +19,7 @@ public sealed partial class ProductsViewModel : PageViewModel
 
     private readonly ProductService _products;
     private readonly DialogService _dialogs;
+    private int _loadVersion;
 
     public ProductsViewModel(ProductService products, DialogService dialogs)
     {
@@ -69,7 +70,14 @@ public sealed partial class ProductsViewModel : PageViewModel
     private async Task LoadAsync()
     {
         var selectedId = SelectedProduct?.Id;
+        var version = ++_loadVersion;
         var list = await _products.SearchAsync(SearchText, IncludeInactive, 1000);
+
+        // A newer search started while this one ran; let it fill the list.
+        if (version != _loadVersion)
+        {
+            return;
+        }
 
         Products.Clear();
         foreach (var product in list)

@@ -100,7 +100,7 @@ public partial class PosView : System.Windows.Controls.UserControl
     }
 
     /// <summary>POS keyboard map: F2 search, F3 customer, F4 amount, F9 save (Alt+S),
-    /// F10 save &amp; print (Alt+P), Esc new bill when no search is open and no cell is being edited.</summary>
+    /// F10 save &amp; print (Alt+P), Esc new bill when no search is open or typed and no cell is being edited.</summary>
     private void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (_vm is null) return;
@@ -131,7 +131,7 @@ public partial class PosView : System.Windows.Controls.UserControl
                 Save(true);
                 e.Handled = true;
                 break;
-            case Key.Escape when !_vm.IsSearchOpen && !_vm.IsCustomerSearchOpen && !IsEditingGrid():
+            case Key.Escape when !_vm.IsSearchOpen && !(SearchBox.IsKeyboardFocused && SearchBox.Text.Length > 0) && !_vm.IsCustomerSearchOpen && !IsEditingGrid():
                 _vm.NewBillCommand.Execute(null);
                 e.Handled = true;
                 break;
