@@ -50,7 +50,7 @@ public sealed class DashboardService
 
         // Only active, stock-tracked products at or below reorder level are counted; the list
         // below is capped at ten, so the count can exceed it.
-        var activeProductsCount = await db.Products.AsNoTracking()
+        var lowStockCount = await db.Products.AsNoTracking()
             .CountAsync(p => p.IsActive && p.TrackStock && p.CurrentStock <= p.ReorderLevel, ct);
 
         // Id breaks ties when two invoices share a timestamp, keeping the order stable.
@@ -74,7 +74,7 @@ public sealed class DashboardService
             TodayCash: cashToday,
             TodayDigital: digitalToday,
             Receivables: outstandingTotal,
-            LowStockCount: activeProductsCount,
+            LowStockCount: lowStockCount,
             RecentInvoices: recent,
             LowStock: lowStock);
     }

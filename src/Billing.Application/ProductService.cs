@@ -142,8 +142,8 @@ public sealed class ProductService
         }
         else
         {
-            var existing = await db.Products.FirstOrDefaultAsync(p => p.Id == input.Id, ct);
-            entity = existing ?? throw new BusinessRuleException("This product no longer exists.");
+            entity = await db.Products.FirstOrDefaultAsync(p => p.Id == input.Id, ct)
+                     ?? throw new BusinessRuleException("This product no longer exists.");
         }
 
         entity.Name = name;

@@ -64,5 +64,5 @@ internal static class Fmt
         return s.Length > 0 ? s : null;
     }
 
-    public static bool IsWalkIn(Invoice i) => !i.CustomerId.HasValue && i.CustomerName == "Walk-in Customer";
+    public static bool IsWalkIn(Invoice i) => !i.CustomerId.HasValue && i.CustomerName == InvoiceService.WalkInCustomerName;
 }

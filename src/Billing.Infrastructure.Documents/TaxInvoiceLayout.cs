@@ -11,7 +11,7 @@ namespace Billing.Infrastructure.Documents;
 /// <summary>
 /// Renders an <see cref="Invoice"/> as a PDF. One template covers every page size — the
 /// page geometry is passed in by the caller, and <c>compact</c> tightens the layout for
-/// narrow thermal rolls.
+/// the smaller A5 page.
 /// </summary>
 internal static class TaxInvoiceLayout
 {
